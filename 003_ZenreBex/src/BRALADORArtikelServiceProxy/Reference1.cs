@@ -1,0 +1,100 @@
+namespace ZenreBex.BRALADORArtikelServiceProxy {
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    public partial class BRALADORArtikelServiceClient : System.ServiceModel.ClientBase<ZenreBex.BRALADORArtikelServiceProxy.IEPRDArtikelService>, ZenreBex.BRALADORArtikelServiceProxy.IEPRDArtikelService {
+        
+        public BRALADORArtikelServiceClient() {
+        }
+        
+        public BRALADORArtikelServiceClient(string endpointConfigurationName) : 
+                base(endpointConfigurationName) {
+        }
+        
+        public BRALADORArtikelServiceClient(string endpointConfigurationName, string remoteAddress) : 
+                base(endpointConfigurationName, remoteAddress) {
+        }
+        
+        public BRALADORArtikelServiceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
+                base(endpointConfigurationName, remoteAddress) {
+        }
+        
+        public BRALADORArtikelServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
+                base(binding, remoteAddress) {
+        }
+        
+        public ZenreBex.BRALADORArtikelServiceProxy.WSResult ExecuteCommand(ZenreBex.BRALADORArtikelServiceProxy.WSCommand command) {
+            return base.Channel.ExecuteCommand(command);
+        }
+        
+        public System.Threading.Tasks.Task<ZenreBex.BRALADORArtikelServiceProxy.WSResult> ExecuteCommandAsync(ZenreBex.BRALADORArtikelServiceProxy.WSCommand command) {
+            return base.Channel.ExecuteCommandAsync(command);
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ServiceModel.ServiceContractAttribute(ConfigurationName="BRALADORArtikelServiceProxy.IEPRDArtikelService")]
+    public interface IEPRDArtikelService {
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IEPRDArtikelService/ExecuteCommand", ReplyAction="http://tempuri.org/IEPRDArtikelService/ExecuteCommandResponse")]
+        [System.ServiceModel.FaultContractAttribute(typeof(ZenreBex.BRALADORArtikelServiceProxy.ServiceFault), Action="http://tempuri.org/IEPRDArtikelService/ExecuteCommandServiceFaultFault", Name="ServiceFault", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.Services")]
+        ZenreBex.BRALADORArtikelServiceProxy.WSResult ExecuteCommand(ZenreBex.BRALADORArtikelServiceProxy.WSCommand command);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IEPRDArtikelService/ExecuteCommand", ReplyAction="http://tempuri.org/IEPRDArtikelService/ExecuteCommandResponse")]
+        System.Threading.Tasks.Task<ZenreBex.BRALADORArtikelServiceProxy.WSResult> ExecuteCommandAsync(ZenreBex.BRALADORArtikelServiceProxy.WSCommand command);
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSParamType", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public enum WSParamType {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Integer = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Float = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Date = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Time = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DateTime = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Text = 5,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Xml = 6,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Xsd = 7,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Html = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ByteStream = 9,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        JSON = 10,
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSResultStateType", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public enum WSResultStateType {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        OK = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Warning = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Error = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Service_Error = 3,
+    }
+}
