@@ -98,3 +98,57 @@ namespace ZenreBex.BRALADORArtikelServiceProxy {
         Service_Error = 3,
     }
 }
+
+namespace ZenreBex.BRALADORArtikelServiceProxy {
+    
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSCommand", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public partial class WSCommand {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Command { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string MandantenLizenz { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string MandantenNr { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.BRALADORArtikelServiceProxy.WSParam[] Params { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSParam", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public partial class WSParam {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Name { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.BRALADORArtikelServiceProxy.WSParamType Type { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Value { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSResult", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public partial class WSResult {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.BRALADORArtikelServiceProxy.WSParam[] Params { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.BRALADORArtikelServiceProxy.WSResultStateType State { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="ServiceFault", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.Services")]
+    public partial class ServiceFault {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Message { get; set; }
+    }
+}

@@ -68,3 +68,75 @@ namespace ZenreBex.BRALADORServiceProxy {
         Service_Error = 3,
     }
 }
+
+namespace ZenreBex.BRALADORServiceProxy {
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    public partial class EPRDServiceClient : System.ServiceModel.ClientBase<ZenreBex.BRALADORServiceProxy.IEPRDService>, ZenreBex.BRALADORServiceProxy.IEPRDService {
+        
+        public EPRDServiceClient() {
+        }
+        
+        public ZenreBex.BRALADORServiceProxy.WSResult ExecuteCommand(ZenreBex.BRALADORServiceProxy.WSCommand command) {
+            return base.Channel.ExecuteCommand(command);
+        }
+        
+        public System.Threading.Tasks.Task<ZenreBex.BRALADORServiceProxy.WSResult> ExecuteCommandAsync(ZenreBex.BRALADORServiceProxy.WSCommand command) {
+            return base.Channel.ExecuteCommandAsync(command);
+        }
+    }
+}
+
+namespace ZenreBex.BRALADORServiceProxy {
+    
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSCommand", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public partial class WSCommand {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Command { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string MandantenLizenz { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string MandantenNr { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.BRALADORServiceProxy.WSParam[] Params { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSParam", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public partial class WSParam {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Name { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.BRALADORServiceProxy.WSParamType Type { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Value { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSResult", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public partial class WSResult {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.BRALADORServiceProxy.WSParam[] Params { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.BRALADORServiceProxy.WSResultStateType State { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="ServiceFault", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.Services")]
+    public partial class ServiceFault {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Message { get; set; }
+    }
+}

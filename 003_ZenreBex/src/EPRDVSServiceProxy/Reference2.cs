@@ -68,3 +68,75 @@ namespace ZenreBex.EPRDVSServiceProxy {
         Service_Error = 3,
     }
 }
+
+namespace ZenreBex.EPRDVSServiceProxy {
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    public partial class EPRDVSServiceClient : System.ServiceModel.ClientBase<ZenreBex.EPRDVSServiceProxy.IEPRDVSService>, ZenreBex.EPRDVSServiceProxy.IEPRDVSService {
+        
+        public EPRDVSServiceClient() {
+        }
+        
+        public ZenreBex.EPRDVSServiceProxy.WSResult ExecuteCommand(ZenreBex.EPRDVSServiceProxy.WSCommand command) {
+            return base.Channel.ExecuteCommand(command);
+        }
+        
+        public System.Threading.Tasks.Task<ZenreBex.EPRDVSServiceProxy.WSResult> ExecuteCommandAsync(ZenreBex.EPRDVSServiceProxy.WSCommand command) {
+            return base.Channel.ExecuteCommandAsync(command);
+        }
+    }
+}
+
+namespace ZenreBex.EPRDVSServiceProxy {
+    
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSCommand", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public partial class WSCommand {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Command { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string MandantenLizenz { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string MandantenNr { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.EPRDVSServiceProxy.WSParam[] Params { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSParam", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public partial class WSParam {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Name { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.EPRDVSServiceProxy.WSParamType Type { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Value { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="WSResult", Namespace="http://schemas.datacontract.org/2004/07/GARVIRIO.WebService")]
+    public partial class WSResult {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.EPRDVSServiceProxy.WSParam[] Params { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public ZenreBex.EPRDVSServiceProxy.WSResultStateType State { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="ServiceFault", Namespace="http://schemas.datacontract.org/2004/07/EPRDVS")]
+    public partial class ServiceFault {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string Message { get; set; }
+    }
+}

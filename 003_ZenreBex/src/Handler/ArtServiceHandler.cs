@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using elrevio;
-using BraladorEditServiceContracts.CommandModels;
+using EprdEditServiceContracts.CommandModels;
 using ZenreBex.BRALADORArtikelServiceProxy;
 
 namespace ZenreBex.Handler
@@ -155,7 +155,7 @@ namespace ZenreBex.Handler
 
                     var response = serviceClient.ExecuteCommand(command);
 
-                    if (response.State != WSErrorState.Success)
+                    if (response.State != WSResultStateType.OK)
                     {
                         var message = "";
                         var details = "";

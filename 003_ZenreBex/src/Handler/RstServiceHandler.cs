@@ -1,6 +1,6 @@
 using EprdEditDBRepository.Models;
 using EprdEditServiceContracts.CommandModels;
-using ZenreBex.EPRDServiceProxy;
+using ZenreBex.BRALADORServiceProxy;
 using ZenreBex.Helper;
 using ZenreBex.Mapper;
 using ZenreBex.Models;
@@ -63,7 +63,7 @@ namespace ZenreBex.Handler
                     imppComm.Params = imppParam.ToArray();
                     WSResult imppRes = client.ExecuteCommand(imppComm);
 
-                    if (imppRes.State != WsCommState.CommandSuccess)
+                    if (imppRes.State != WSResultStateType.OK)
                     {
                         GetMessageAndDetailFromResponse(imppRes, out string _msg, out string _details);
                         throw new Exception(_msg, new Exception(_details));
@@ -136,7 +136,7 @@ namespace ZenreBex.Handler
                     imppComm.Params = imppParam.ToArray();
                     WSResult imppRes = client.ExecuteCommand(imppComm);
 
-                    if (imppRes.State != WsCommState.CommandSuccess)
+                    if (imppRes.State != WSResultStateType.OK)
                     {
                         GetMessageAndDetailFromResponse(imppRes, out string _msg, out string _details);
                         throw new Exception(_msg, new Exception(_details));
@@ -183,6 +183,8 @@ namespace ZenreBex.Handler
         private XmlDocument GetGelenkstatusXmlFromRessource(string transferNr)
         {
             XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<gelenkstatusdaten/>");
+            XmlFunctions.AddAttribute(XmlFunctions.AddChildElement(doc.DocumentElement, "anfrage"), "transfernr", transferNr);
             return doc;
         }
 
@@ -228,7 +230,7 @@ namespace ZenreBex.Handler
                     imppComm.Params = imppParam.ToArray();
                     WSResult imppRes = client.ExecuteCommand(imppComm);
 
-                    if (imppRes.State != WsCommState.CommandSuccess)
+                    if (imppRes.State != WSResultStateType.OK)
                     {
                         GetMessageAndDetailFromResponse(imppRes, out string _msg, out string _details);
                         throw new Exception(_msg, new Exception(_details));
@@ -283,7 +285,7 @@ namespace ZenreBex.Handler
                     imppComm.Params = imppParam.ToArray();
                     WSResult imppRes = client.ExecuteCommand(imppComm);
 
-                    if (imppRes.State != WsCommState.CommandSuccess)
+                    if (imppRes.State != WSResultStateType.OK)
                     {
                         GetMessageAndDetailFromResponse(imppRes, out string _msg, out string _details);
                         throw new Exception(_msg, new Exception(_details));
@@ -338,7 +340,7 @@ namespace ZenreBex.Handler
                     imppComm.Params = imppParam.ToArray();
                     WSResult imppRes = client.ExecuteCommand(imppComm);
 
-                    if (imppRes.State != WsCommState.CommandSuccess)
+                    if (imppRes.State != WSResultStateType.OK)
                     {
                         GetMessageAndDetailFromResponse(imppRes, out string _msg, out string _details);
                         throw new Exception(_msg, new Exception(_details));
@@ -404,7 +406,7 @@ namespace ZenreBex.Handler
                     imppComm.Params = imppParam.ToArray();
                     WSResult imppRes = client.ExecuteCommand(imppComm);
 
-                    if (imppRes.State != WsCommState.CommandSuccess)
+                    if (imppRes.State != WSResultStateType.OK)
                     {
                         GetMessageAndDetailFromResponse(imppRes, out string _msg, out string _details);
                         return new ServiceResultModel

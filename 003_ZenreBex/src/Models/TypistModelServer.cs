@@ -1,9 +1,8 @@
 using System;
 using elrevio;
-using BRALADORCommon.WPF.EventHandling;
-using BRALADORCommon.WPF.Interfaces;
-using BraladorEditDBRepository.Models;
-using BraladorEditServiceContracts.CommandModels;
+using EPRDCommon.WPF.Interfaces;
+using EprdEditDBRepository.Models;
+using EprdEditServiceContracts.CommandModels;
 
 namespace ZenreBex.Models
 {
