@@ -28,7 +28,7 @@ namespace Tests
         {
             var user = new ErfasserModel { Id = NewId(), Name = "Name " + benutzer, Benutzer = benutzer, Passwort = "geheim", Gesperrt = gesperrt };
             user.Rollen.Add(new RolleModel { Code = "2" });
-            Assert.Equal(1, user.Create());
+            Assert.True(user.Create() == 1, user.LastErrorMessage);
             return user;
         }
 

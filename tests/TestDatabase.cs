@@ -20,6 +20,9 @@ namespace Tests
 
         public static void EnsureCreated()
         {
+            // Mono's WCF, hosted and called in this process by ServiceTests, leaves an ambient
+            // transaction on pool threads; Npgsql would enlist the next connection in it.
+            System.Transactions.Transaction.Current = null;
             Assert.True(Created.Value);
         }
 

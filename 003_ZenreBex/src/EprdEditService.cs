@@ -209,8 +209,12 @@ namespace ZenreBex
         public string SendRevocation(EprdRevocationModel model)
         {
             EprdRevocModelServer server = Map<EprdRevocModelServer>(model);
+            int result = server.SendToReg();
             // -2: vom Register mit Warnung angenommen, die Warnung geht an den Aufrufer
-            return Check(server, server.SendToReg()) == -2 ? server.LastErrorMessage : "";
+            if (result == -2)
+                return server.LastErrorMessage;
+            Check(server, result);
+            return "";
         }
 
         #endregion
