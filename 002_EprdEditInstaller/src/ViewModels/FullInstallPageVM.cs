@@ -195,7 +195,10 @@ namespace EprdEditInstaller.ViewModels
                     });
                     try
                     {
-                        dbm.InitNewDatabase();
+                        if (MainVM.Instance.Params[@"Mode"] == @"1")
+                            dbm.MigrateData();
+                        else
+                            dbm.InitNewDatabase();
                     }
                     catch (Exception ex)
                     {
