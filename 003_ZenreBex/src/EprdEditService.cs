@@ -25,6 +25,20 @@ namespace ZenreBex
             return result;
         }
 
+        /// <summary>Bildet das Vertragsmodell auf das Server-Modell ab und ruft die Aktion auf.</summary>
+        private static TServer Called<TServer>(object model, Func<TServer, int> action) where TServer : ICrud, new()
+        {
+            TServer server = Map<TServer>(model);
+            Check(server, action(server));
+            return server;
+        }
+
+        private static int Call<TServer>(object model, Func<TServer, int> action) where TServer : ICrud, new()
+        {
+            TServer server = Map<TServer>(model);
+            return Check(server, action(server));
+        }
+
         private static FaultException<string> Fault(Exception ex)
         {
             return new FaultException<string>(AppFunctions.GetExceptionText(ex.InnerException ?? ex), new FaultReason(ex.Message));
@@ -41,27 +55,22 @@ namespace ZenreBex
 
         public int CreateTypist(TypistModel model)
         {
-            TypistModelServer server = Map<TypistModelServer>(model);
-            return Check(server, server.Create());
+            return Call<TypistModelServer>(model, server => server.Create());
         }
 
         public TypistModel ReadTypist(TypistModel model)
         {
-            TypistModelServer server = Map<TypistModelServer>(model);
-            Check(server, server.Read());
-            return Map<TypistModel>(server);
+            return Map<TypistModel>(Called<TypistModelServer>(model, server => server.Read()));
         }
 
         public int UpdateTypist(TypistModel model)
         {
-            TypistModelServer server = Map<TypistModelServer>(model);
-            return Check(server, server.Update());
+            return Call<TypistModelServer>(model, server => server.Update());
         }
 
         public int DeleteTypist(TypistModel model)
         {
-            TypistModelServer server = Map<TypistModelServer>(model);
-            return Check(server, server.Delete());
+            return Call<TypistModelServer>(model, server => server.Delete());
         }
 
         public bool TypistIsInUse(TypistModel model)
@@ -78,8 +87,7 @@ namespace ZenreBex
 
         public int LockTypist(TypistModel model)
         {
-            TypistModelServer server = Map<TypistModelServer>(model);
-            return Check(server, server.Lock());
+            return Call<TypistModelServer>(model, server => server.Lock());
         }
 
         #endregion
@@ -88,27 +96,22 @@ namespace ZenreBex
 
         public int CreateSurgeon(SurgeonModel model)
         {
-            SurgeonModelServer server = Map<SurgeonModelServer>(model);
-            return Check(server, server.Create());
+            return Call<SurgeonModelServer>(model, server => server.Create());
         }
 
         public SurgeonModel ReadSurgeon(SurgeonModel model)
         {
-            SurgeonModelServer server = Map<SurgeonModelServer>(model);
-            Check(server, server.Read());
-            return Map<SurgeonModel>(server);
+            return Map<SurgeonModel>(Called<SurgeonModelServer>(model, server => server.Read()));
         }
 
         public int UpdateSurgeon(SurgeonModel model)
         {
-            SurgeonModelServer server = Map<SurgeonModelServer>(model);
-            return Check(server, server.Update());
+            return Call<SurgeonModelServer>(model, server => server.Update());
         }
 
         public int DeleteSurgeon(SurgeonModel model)
         {
-            SurgeonModelServer server = Map<SurgeonModelServer>(model);
-            return Check(server, server.Delete());
+            return Call<SurgeonModelServer>(model, server => server.Delete());
         }
 
         #endregion
@@ -117,21 +120,17 @@ namespace ZenreBex
 
         public int CreateMandant(MandantModel model)
         {
-            MandantModelServer server = Map<MandantModelServer>(model);
-            return Check(server, server.Create());
+            return Call<MandantModelServer>(model, server => server.Create());
         }
 
         public MandantModel ReadMandant(MandantModel model)
         {
-            MandantModelServer server = Map<MandantModelServer>(model);
-            Check(server, server.Read());
-            return Map<MandantModel>(server);
+            return Map<MandantModel>(Called<MandantModelServer>(model, server => server.Read()));
         }
 
         public int UpdateMandant(MandantModel model)
         {
-            MandantModelServer server = Map<MandantModelServer>(model);
-            return Check(server, server.Update());
+            return Call<MandantModelServer>(model, server => server.Update());
         }
 
         #endregion
@@ -140,27 +139,22 @@ namespace ZenreBex
 
         public int CreateProduct(ProductModel model)
         {
-            ProductModelServer server = Map<ProductModelServer>(model);
-            return Check(server, server.Create());
+            return Call<ProductModelServer>(model, server => server.Create());
         }
 
         public ProductModel ReadProduct(ProductModel model)
         {
-            ProductModelServer server = Map<ProductModelServer>(model);
-            Check(server, server.Read());
-            return Map<ProductModel>(server);
+            return Map<ProductModel>(Called<ProductModelServer>(model, server => server.Read()));
         }
 
         public int UpdateProduct(ProductModel model)
         {
-            ProductModelServer server = Map<ProductModelServer>(model);
-            return Check(server, server.Update());
+            return Call<ProductModelServer>(model, server => server.Update());
         }
 
         public int DeleteProduct(ProductModel model)
         {
-            ProductModelServer server = Map<ProductModelServer>(model);
-            return Check(server, server.Delete());
+            return Call<ProductModelServer>(model, server => server.Delete());
         }
 
         #endregion
@@ -183,27 +177,22 @@ namespace ZenreBex
 
         public int CreateRevocation(EprdRevocationModel model)
         {
-            EprdRevocModelServer server = Map<EprdRevocModelServer>(model);
-            return Check(server, server.Create());
+            return Call<EprdRevocModelServer>(model, server => server.Create());
         }
 
         public EprdRevocationModel ReadRevocation(EprdRevocationModel model)
         {
-            EprdRevocModelServer server = Map<EprdRevocModelServer>(model);
-            Check(server, server.Read());
-            return Map<EprdRevocationModel>(server);
+            return Map<EprdRevocationModel>(Called<EprdRevocModelServer>(model, server => server.Read()));
         }
 
         public int UpdateRevocation(EprdRevocationModel model)
         {
-            EprdRevocModelServer server = Map<EprdRevocModelServer>(model);
-            return Check(server, server.Update());
+            return Call<EprdRevocModelServer>(model, server => server.Update());
         }
 
         public int DeleteRevocation(EprdRevocationModel model)
         {
-            EprdRevocModelServer server = Map<EprdRevocModelServer>(model);
-            return Check(server, server.Delete());
+            return Call<EprdRevocModelServer>(model, server => server.Delete());
         }
 
         public string SendRevocation(EprdRevocationModel model)
@@ -223,35 +212,27 @@ namespace ZenreBex
 
         public int CreateDisclosure(EprdDisclosureModel model)
         {
-            EprdDisModelServer server = Map<EprdDisModelServer>(model);
-            Check(server, server.Create());
-            return server.Id;
+            return Called<EprdDisModelServer>(model, server => server.Create()).Id;
         }
 
         public EprdDisclosureModel ReadDisclosure(EprdDisclosureModel model)
         {
-            EprdDisModelServer server = Map<EprdDisModelServer>(model);
-            Check(server, server.Read());
-            return Map<EprdDisclosureModel>(server);
+            return Map<EprdDisclosureModel>(Called<EprdDisModelServer>(model, server => server.Read()));
         }
 
         public int UpdateDisclosure(EprdDisclosureModel model)
         {
-            EprdDisModelServer server = Map<EprdDisModelServer>(model);
-            return Check(server, server.Update());
+            return Call<EprdDisModelServer>(model, server => server.Update());
         }
 
         public int DeleteDisclosure(EprdDisclosureModel model)
         {
-            EprdDisModelServer server = Map<EprdDisModelServer>(model);
-            return Check(server, server.Delete());
+            return Call<EprdDisModelServer>(model, server => server.Delete());
         }
 
         public string SendDisclosure(EprdDisclosureModel model)
         {
-            EprdDisModelServer server = Map<EprdDisModelServer>(model);
-            Check(server, server.SendToReg());
-            return server.RequestNr;
+            return Called<EprdDisModelServer>(model, server => server.SendToReg()).RequestNr;
         }
 
         #endregion

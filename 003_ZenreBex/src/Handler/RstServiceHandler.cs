@@ -177,7 +177,7 @@ namespace ZenreBex.Handler
         }
 
         /// <summary>
-        /// Liefert ein leeres XML-Dokument für die Gelenkstatus-Anfrage
+        /// Liefert das XML-Dokument für die Gelenkstatus-Anfrage zur Transfernummer
         /// </summary>
         /// <returns></returns>
         private XmlDocument GetGelenkstatusXmlFromRessource(string transferNr)
