@@ -15,9 +15,17 @@ namespace EPRDCommon.WPF
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        public abstract string OnValidateProperty(string propertyName);
+        /// <summary>Fehlertext zur Eigenschaft, leer wenn gültig.</summary>
+        public virtual string OnValidateProperty(string propertyName)
+        {
+            return "";
+        }
 
-        public abstract string OnValidateObject();
+        /// <summary>Fehlertext zum ganzen Objekt, leer wenn gültig.</summary>
+        public virtual string OnValidateObject()
+        {
+            return "";
+        }
 
         public string this[string columnName] => OnValidateProperty(columnName);
 

@@ -52,15 +52,5 @@ namespace EprdEditInstaller.ViewModels
             get => _nextVisibility;
             set { _nextVisibility = value; RaisePropertyChanged(nameof(NextVisibility)); }
         }
-
-        public override string OnValidateProperty(string propertyName)
-        {
-            return "";
-        }
-
-        public override string OnValidateObject()
-        {
-            return "";
-        }
     }
 }

@@ -21,15 +21,5 @@ namespace EprdEditInstaller.ViewModels
             get => _state;
             set { _state = value; RaisePropertyChanged(nameof(State)); }
         }
-
-        public override string OnValidateProperty(string propertyName)
-        {
-            return "";
-        }
-
-        public override string OnValidateObject()
-        {
-            return "";
-        }
     }
 }
