@@ -104,9 +104,8 @@ namespace EprdEditDBRepository.Models
                         cmd.Parameters.AddWithNullableValue("strasse", Strasse);
                         cmd.Parameters.AddWithNullableValue("plz", PLZ);
                         cmd.Parameters.AddWithNullableValue("ort", Ort);
-                        // Valide, Active_Flag and Uebertragen go through AddWithValue rather than
-                        // AddWithNullableValue, so a null here is passed as it stands.
-                        cmd.Parameters.AddWithValue("valide", Valide);
+                        // Valide may be null and goes through AddWithNullableValue.
+                        cmd.Parameters.AddWithNullableValue("valide", Valide);
                         cmd.Parameters.AddWithValue("active_flag", Active_Flag);
                         cmd.Parameters.AddWithValue("uebertragen", Uebertragen);
                         ret = cmd.ExecuteNonQuery();
