@@ -43,7 +43,7 @@ namespace Tests
             {
                 Id = NewId(), FkErfasser = userId, ErstelltAm = DateTime.Now, Status = status, SatzId = "S1", AufnDatum = new DateTime(2024, 3, 1),
                 KhIntKennz = khKennz, KKPat = "109519005", VNrPat = "A123456789", GebDatumPat = new DateTime(1950, 6, 15), Geschlecht_Code = "2",
-                EwReg = 1, EwFrueh = 1, EwSpei = 1, Vorname = "Erika", Nachname = nachname, Valide = 1
+                EwReg = 1, EwFrueh = 1, EwSpei = 1, Vorname = "Erika", Nachname = nachname
             };
             for (int o = 1; o <= opCount; o++)
             {
@@ -331,7 +331,13 @@ namespace Tests
             read = new FallModel { Id = fall1.Id };
             Assert.Equal(1, read.Read());
             Assert.Equal("geändert", read.Info);
+            Assert.Null(read.Valide);
             Assert.Equal(2, read.Operationen.Count);
+
+            var artikel = new OPArtikelModel { Id = fall1.Operationen[0].OPArtikel[1].Id };
+            Assert.Equal(1, artikel.Read());
+            Assert.Equal(new object[] { fall1.Operationen[0].Id, 2, "ART-2", 1m }, new object[] { artikel.FkEprdOperation, artikel.LfdNr, artikel.ArtikelNr, artikel.Menge });
+            Assert.Equal(0, new OPArtikelModel { Id = "unbekannt" }.Read());
 
             Assert.Equal(0, NewOpArticle(fall1.Operationen[1].Id, 1).Create());
             read = new FallModel { Id = fall1.Id };

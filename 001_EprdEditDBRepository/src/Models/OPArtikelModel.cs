@@ -96,6 +96,9 @@ namespace EprdEditDBRepository.Models
             }
         }
 
+        /// <summary>
+        /// Reads the row with this Id. Returns 1 when found, 0 when not, -1 on an error.
+        /// </summary>
         public int Read()
         {
             EprdEditDBHandler handler = DbHandler != null ? DbHandler : new EprdEditDBHandler();
@@ -105,38 +108,28 @@ namespace EprdEditDBRepository.Models
             {
                 int ret = 0;
 
-                handler.StartTransaction();
-
-                try
+                using (NpgsqlCommand cmd = new NpgsqlCommand("select * from eprd_op_artikel where id = @id", handler.Connection, handler.ActiveTransaction))
                 {
-                    using (NpgsqlCommand cmd = new NpgsqlCommand("insert into eprd_op_artikel (id, fk_eprd_operation, lfdnr, artikelnr, artikeltyp_code, hersteller_code, bezeichnung, charge, menge, einheit_code, seriennr) " +
-                                       "values (@id, @fk_eprd_operation, @lfdnr, @artikelnr, @artikeltyp_code, @hersteller_code, @bezeichnung, @charge, @menge, @einheit_code, @seriennr)", handler.Connection, handler.ActiveTransaction))
+                    cmd.Parameters.AddWithValue("id", Id);
+                    using (NpgsqlDataReader rd = cmd.ExecuteReader())
                     {
-                        cmd.Parameters.AddWithValue("id", Id);
-                        cmd.Parameters.AddWithValue("fk_eprd_operation", FkEprdOperation);
-                        cmd.Parameters.AddWithValue("lfdnr", LfdNr);
-                        cmd.Parameters.AddWithValue("artikelnr", ArtikelNr);
-                        cmd.Parameters.AddWithValue("artikeltyp_code", ArtikelTyp_Code);
-                        cmd.Parameters.AddWithValue("hersteller_code", Hersteller_Code);
-                        cmd.Parameters.AddWithValue("bezeichnung", Bezeichnung);
-                        cmd.Parameters.AddWithNullableValue("charge", Charge);
-                        cmd.Parameters.AddWithValue("menge", Menge);
-                        cmd.Parameters.AddWithValue("einheit_code", Einheit_Code);
-                        cmd.Parameters.AddWithNullableValue("seriennr", SerienNr);
+                        if (rd.Read())
+                        {
+                            FkEprdOperation = rd.GetStringValue("fk_eprd_operation");
+                            LfdNr = rd.GetIntValue("lfdnr");
+                            ArtikelNr = rd.GetStringValue("artikelnr");
+                            ArtikelTyp_Code = rd.GetStringValue("artikeltyp_code");
+                            Hersteller_Code = rd.GetStringValue("hersteller_code");
+                            Bezeichnung = rd.GetStringValue("bezeichnung");
+                            Charge = rd.GetStringValue("charge");
+                            Menge = rd.GetDecimalValue("menge");
+                            Einheit_Code = rd.GetStringValue("einheit_code");
+                            SerienNr = rd.GetStringValue("seriennr");
 
-                        cmd.ExecuteNonQuery();
+                            ret = 1;
+                        }
+                        rd.Close();
                     }
-
-                    handler.CommitTransaction();
-                }
-                catch (Exception)
-                {
-                    handler.RollbackTransaction();
-                    throw;
-                }
-                finally
-                {
-                    handler.CloseTransaction();
                 }
 
                 return ret;
