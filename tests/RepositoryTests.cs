@@ -327,10 +327,12 @@ namespace Tests
             Assert.Equal(0, read.Active_Flag);
 
             fall1.Info = "geändert";
+            fall1.Version = 3;
             Assert.Equal(1, fall1.Update());
             read = new FallModel { Id = fall1.Id };
             Assert.Equal(1, read.Read());
             Assert.Equal("geändert", read.Info);
+            Assert.Equal(3, read.Version);
             Assert.Null(read.Valide);
             Assert.Equal(2, read.Operationen.Count);
 

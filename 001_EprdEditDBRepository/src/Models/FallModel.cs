@@ -21,10 +21,6 @@ namespace EprdEditDBRepository.Models
         public DateTime? GesendetAm { get; set; }
         public int Status { get; set; }
         public string SatzId { get; set; }
-        /// <summary>
-        /// Create always writes version 1 whatever this holds; only Read brings back the stored
-        /// value.
-        /// </summary>
         public int Version { get; set; } = 1;
         public DateTime AufnDatum { get; set; }
         public string KhIntKennz { get; set; }
@@ -83,8 +79,7 @@ namespace EprdEditDBRepository.Models
                         cmd.Parameters.AddWithNullableValue("gesendetam", GesendetAm);
                         cmd.Parameters.AddWithValue("status", Status);
                         cmd.Parameters.AddWithValue("satzid", SatzId);
-                        // A literal 1 is written here, not the Version property.
-                        cmd.Parameters.AddWithValue("version", 1);
+                        cmd.Parameters.AddWithValue("version", Version);
                         cmd.Parameters.AddWithValue("aufndatum", AufnDatum);
                         cmd.Parameters.AddWithValue("khintkennz", this.KhIntKennz);
                         cmd.Parameters.AddWithValue("kkpat", KKPat);
@@ -425,7 +420,6 @@ namespace EprdEditDBRepository.Models
                     if(Delete() < 0)
                         throw new Exception(this.LastErrorMessage, new Exception(this.LastErrorMessageDetails));
 
-                    // Create resets the version column to 1.
                     int ret = Create();
                     if (ret < 0)
                         throw new Exception(this.LastErrorMessage, new Exception(this.LastErrorMessageDetails));
