@@ -111,8 +111,11 @@ namespace Tests
             var first = NewRevocation(insuranceNr);
             Assert.Equal(0, Client.CreateRevocation(first));
             first.AssentSave = 1;
+            first.ChangeTS = new DateTime(2026, 1, 2, 3, 4, 5);
             Assert.Equal(0, Client.UpdateRevocation(first));
-            Assert.Equal(1, Client.ReadRevocation(new EprdRevocationModel { Id = first.Id }).AssentSave);
+            var updated = Client.ReadRevocation(new EprdRevocationModel { Id = first.Id });
+            Assert.Equal(1, updated.AssentSave);
+            Assert.Equal(first.ChangeTS, updated.ChangeTS);
             Assert.Equal("", Client.SendRevocation(first));
             var sent = Client.ReadRevocation(first);
             Assert.Equal(5, sent.State);
@@ -141,7 +144,9 @@ namespace Tests
             disclosure.Id = Client.CreateDisclosure(disclosure);
             Assert.True(disclosure.Id > 0);
             disclosure.NamePat = "Muster, Moritz";
+            disclosure.ChangeTS = new DateTime(2026, 1, 2, 3, 4, 5);
             Assert.Equal(0, Client.UpdateDisclosure(disclosure));
+            Assert.Equal(disclosure.ChangeTS, Client.ReadDisclosure(new EprdDisclosureModel { Id = disclosure.Id }).ChangeTS);
 
             string requestNr = Client.SendDisclosure(disclosure);
             Assert.StartsWith("SA-", requestNr);

@@ -108,8 +108,7 @@ namespace ZenreBex.Models
                     return -1;
                 }
 
-                // ChangeTS is filled only here. Create and Update do not pass it on to the
-                // repository.
+                // Create does not pass ChangeTS on to the repository.
                 this.FkTypist = madm.FkErfasser;
                 this.State = madm.Status;
                 this.CreationTS = madm.ErstelltAm;
@@ -147,7 +146,7 @@ namespace ZenreBex.Models
                     FkErfasser = this.FkTypist,
                     Status = this.State,
                     ErstelltAm = this.CreationTS,
-                    GeaendertAm = this.CreationTS,
+                    GeaendertAm = this.ChangeTS,
                     FreigegebenAm = this.ReleaseTS,
                     GesendetAm = this.TransferTS,
                     NamePat = this.NamePat,

@@ -144,7 +144,7 @@ namespace ZenreBex.Models
                     FkErfasser = this.FkTypist,
                     Status = this.State,
                     ErstelltAm = this.CreationTS,
-                    GeaendertAm = this.CreationTS, 
+                    GeaendertAm = this.ChangeTS, 
                     FreigegebenAm = this.ReleaseTS,
                     GesendetAm = this.TransferTS,
                     KKPat = this.InsuranceInstitutionNr,
