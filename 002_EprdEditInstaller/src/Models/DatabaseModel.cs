@@ -483,9 +483,9 @@ namespace EprdEditInstaller.Models
             {
               ncmd.Parameters.Clear();
               ncmd.Parameters.AddWithValue("id", m.Id);
-              ncmd.Parameters.AddWithValue("titel", m.Titel);
-              ncmd.Parameters.AddWithValue("vorname", m.Vorname);
-              ncmd.Parameters.AddWithValue("nachname", m.Nachname);
+              ncmd.Parameters.AddWithNullableValue("titel", m.Titel);
+              ncmd.Parameters.AddWithNullableValue("vorname", m.Vorname);
+              ncmd.Parameters.AddWithNullableValue("nachname", m.Nachname);
               ncmd.ExecuteNonQuery();
             }
           }
