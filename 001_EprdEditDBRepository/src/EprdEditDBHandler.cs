@@ -191,7 +191,7 @@ namespace EprdEditDBRepository
 
         public string GetCurrentDBVersion()
         {
-            const string sql = "select id, version from dbversion group by id having id = max(id);";
+            const string sql = "select id, version from dbversion order by id desc limit 1;";
             var command = new NpgsqlCommand(sql, _connection);
             try
             {
