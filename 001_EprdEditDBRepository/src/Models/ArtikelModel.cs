@@ -35,9 +35,9 @@ namespace EprdEditDBRepository.Models
                                                                      "values (@id, @arttyp_code, @hersteller_code, @bezeichnung)", oHandler.Connection, dbTransaction))
                         {
                             cmd.Parameters.AddWithValue("@id", Id);
-                            cmd.Parameters.AddWithValue("@arttyp_code", ArtikelTyp_Code);
-                            cmd.Parameters.AddWithValue("@hersteller_code", Hersteller_Code);
-                            cmd.Parameters.AddWithValue("@bezeichnung", Bezeichnung);
+                            cmd.Parameters.AddWithNullableValue("@arttyp_code", ArtikelTyp_Code);
+                            cmd.Parameters.AddWithNullableValue("@hersteller_code", Hersteller_Code);
+                            cmd.Parameters.AddWithNullableValue("@bezeichnung", Bezeichnung);
 
                             iRetValue = cmd.ExecuteNonQuery();
                         }
@@ -115,6 +115,7 @@ namespace EprdEditDBRepository.Models
 
                             using (NpgsqlDataReader rd = cmd2.ExecuteReader())
                             {
+                                Idents.Clear();
                                 while (rd.Read())
                                 {
                                     ArtikelIdentModel ident = new ArtikelIdentModel();
@@ -156,9 +157,9 @@ namespace EprdEditDBRepository.Models
                     {
                         using (var cmd = new NpgsqlCommand("update artikel set arttyp_code=@arttyp_code, hersteller_code=@hersteller_code, bezeichnung=@bezeichnung where id=@id", oHandler.Connection, dbTransaction))
                         {
-                            cmd.Parameters.AddWithValue("@arttyp_code", ArtikelTyp_Code);
-                            cmd.Parameters.AddWithValue("@hersteller_code", Hersteller_Code);
-                            cmd.Parameters.AddWithValue("@bezeichnung", Bezeichnung);
+                            cmd.Parameters.AddWithNullableValue("@arttyp_code", ArtikelTyp_Code);
+                            cmd.Parameters.AddWithNullableValue("@hersteller_code", Hersteller_Code);
+                            cmd.Parameters.AddWithNullableValue("@bezeichnung", Bezeichnung);
                             cmd.Parameters.AddWithValue("@id", Id);
                             iRetValue = cmd.ExecuteNonQuery();
 
