@@ -134,6 +134,7 @@ namespace EprdEditDBRepository.Models
 
                         using (var rd = cmd.ExecuteReader())
                         {
+                            Rollen.Clear();
                             while (rd.Read())
                             {
                                 var rolle = new RolleModel();
@@ -181,10 +182,12 @@ namespace EprdEditDBRepository.Models
                        
                         if (!String.IsNullOrEmpty(Passwort))
                         {
-                            using (var cmd = new NpgsqlCommand("update erfasser set passwort = @passwort where id = @id", oHandler.Connection, dbTransaction))
+                            // ein mit Read gelesener Hash wird nicht noch einmal gehasht
+                            using (var cmd = new NpgsqlCommand("update erfasser set passwort = @passwort where id = @id and passwort is distinct from @gelesen", oHandler.Connection, dbTransaction))
                             {
                                 cmd.Parameters.AddWithValue("@passwort", elrevio.CipherFunctions.ComputeSaltedMD5Hash(Passwort));
                                 cmd.Parameters.AddWithValue("@id", Id);
+                                cmd.Parameters.AddWithValue("@gelesen", Passwort);
                                 cmd.ExecuteNonQuery();
                             }
                         }
