@@ -37,10 +37,10 @@ namespace EprdEditDBRepository.Models
             // When OperationModel has assigned its handler, the insert runs on that connection.
             // Without one, a private handler is opened for this call.
             EprdEditDBHandler handler = DbHandler != null ? DbHandler : new EprdEditDBHandler();
-            handler.OpenDB();
 
             try
             {
+                handler.OpenDB();
                 int ret = 0;
 
                 handler.StartTransaction();
@@ -102,10 +102,10 @@ namespace EprdEditDBRepository.Models
         public int Read()
         {
             EprdEditDBHandler handler = DbHandler != null ? DbHandler : new EprdEditDBHandler();
-            handler.OpenDB();
 
             try
             {
+                handler.OpenDB();
                 int ret = 0;
 
                 using (NpgsqlCommand cmd = new NpgsqlCommand("select * from eprd_op_artikel where id = @id", handler.Connection, handler.ActiveTransaction))

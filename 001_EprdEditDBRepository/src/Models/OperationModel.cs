@@ -48,9 +48,9 @@ namespace EprdEditDBRepository.Models
         public int Create()
         {
             EprdEditDBHandler handler = DbHandler != null ? DbHandler : new EprdEditDBHandler();
-            handler.OpenDB();
             try
             {
+                handler.OpenDB();
                 int ret = 0;
 
                 handler.StartTransaction();
