@@ -52,6 +52,7 @@ namespace EprdEditDBRepository.Models
         /// operations.
         /// </summary>
         public List<OperationModel> Operationen { get; private set; } = new List<OperationModel>();
+        private EprdEditDBHandler _updateHandler;
 
         /// <summary>
         /// Inserts the case and then each operation inside one transaction, so a failed operation
@@ -59,11 +60,11 @@ namespace EprdEditDBRepository.Models
         /// </summary>
         public int Create()
         {
-            EprdEditDBHandler handler = new EprdEditDBHandler();
-            handler.OpenDB();
+            EprdEditDBHandler handler = _updateHandler ?? new EprdEditDBHandler();
 
             try
             {
+                handler.OpenDB();
                 handler.StartTransaction();
 
                 try
@@ -89,7 +90,7 @@ namespace EprdEditDBRepository.Models
                         cmd.Parameters.AddWithValue("ewreg", EwReg);
                         cmd.Parameters.AddWithValue("ewfrueh", EwFrueh);
                         cmd.Parameters.AddWithValue("ewspei", EwSpei);
-                        cmd.Parameters.AddWithValue("ewkhaw", this.EwKhAw);
+                        cmd.Parameters.AddWithNullableValue("ewkhaw", this.EwKhAw);
                         cmd.Parameters.AddWithNullableValue("info", this.Info);
                         cmd.Parameters.AddWithNullableValue("koerpergroesse", this.KoerperGroesse);
                         cmd.Parameters.AddWithNullableValue("koerpergewicht", this.KoerperGewicht);
@@ -99,10 +100,9 @@ namespace EprdEditDBRepository.Models
                         cmd.Parameters.AddWithNullableValue("strasse", Strasse);
                         cmd.Parameters.AddWithNullableValue("plz", PLZ);
                         cmd.Parameters.AddWithNullableValue("ort", Ort);
-                        // Valide may be null and goes through AddWithNullableValue.
                         cmd.Parameters.AddWithNullableValue("valide", Valide);
-                        cmd.Parameters.AddWithValue("active_flag", Active_Flag);
-                        cmd.Parameters.AddWithValue("uebertragen", Uebertragen);
+                        cmd.Parameters.AddWithNullableValue("active_flag", Active_Flag);
+                        cmd.Parameters.AddWithNullableValue("uebertragen", Uebertragen);
                         ret = cmd.ExecuteNonQuery();
                     }
 
@@ -279,10 +279,10 @@ namespace EprdEditDBRepository.Models
         public int Read()
         {
             EprdEditDBHandler handler = new EprdEditDBHandler();
-            handler.OpenDB();
 
             try
             {
+                handler.OpenDB();
                 handler.StartTransaction();
 
                 try
@@ -344,10 +344,10 @@ namespace EprdEditDBRepository.Models
         public int ReadForKhIntKennz(string khIntKennz)
         {
             EprdEditDBHandler handler = new EprdEditDBHandler();
-            handler.OpenDB();
 
             try
             {
+                handler.OpenDB();
                 handler.StartTransaction();
 
                 try
@@ -401,17 +401,18 @@ namespace EprdEditDBRepository.Models
         }
 
         /// <summary>
-        /// Replaces the case by deleting and re-creating it. Delete and Create each open their own
-        /// handler and commit on their own, so the transaction started here does not cover them.
+        /// Replaces the case by deleting and re-creating it. Delete and Create run on this handler
+        /// and inside the transaction started here, so a failed re-create keeps the old case.
         /// </summary>
         public int Update()
         { 
             EprdEditDBHandler handler = new EprdEditDBHandler();
-            handler.OpenDB();
 
             try
             {
+                handler.OpenDB();
                 handler.StartTransaction();
+                _updateHandler = handler;
 
                 try
                 {
@@ -445,6 +446,7 @@ namespace EprdEditDBRepository.Models
             }
             finally
             {
+                _updateHandler = null;
                 handler.CloseDB(true);
             }
         }
@@ -455,11 +457,11 @@ namespace EprdEditDBRepository.Models
         /// </summary>
         public int Delete()
         {
-            EprdEditDBHandler handler = new EprdEditDBHandler();
-            handler.OpenDB();
+            EprdEditDBHandler handler = _updateHandler ?? new EprdEditDBHandler();
 
             try
             {
+                handler.OpenDB();
                 handler.StartTransaction();
 
                 try
@@ -501,10 +503,10 @@ namespace EprdEditDBRepository.Models
         public int ChangeStatus(int status)
         {
             EprdEditDBHandler handler = new EprdEditDBHandler();
-            handler.OpenDB();
 
             try
             {
+                handler.OpenDB();
                 handler.StartTransaction();
 
                 try
@@ -547,10 +549,10 @@ namespace EprdEditDBRepository.Models
         public int UpdateGesendetAm(DateTime dt)
         {
             EprdEditDBHandler handler = new EprdEditDBHandler();
-            handler.OpenDB();
 
             try
             {
+                handler.OpenDB();
                 handler.StartTransaction();
 
                 try
@@ -594,10 +596,10 @@ namespace EprdEditDBRepository.Models
         public int UpdateStorniertAm(DateTime dt)
         {
             EprdEditDBHandler handler = new EprdEditDBHandler();
-            handler.OpenDB();
 
             try
             {
+                handler.OpenDB();
                 handler.StartTransaction();
 
                 try
@@ -641,10 +643,10 @@ namespace EprdEditDBRepository.Models
         public int GetFaelleZurUebertragung(List<string> fallListe)
         {
             EprdEditDBHandler handler = new EprdEditDBHandler();
-            handler.OpenDB();
 
             try
             {
+                handler.OpenDB();
                 // This is a plain read with no transaction.
                 using (NpgsqlCommand cmd = new NpgsqlCommand("select id from eprd_fall where status=3 or status=6 order by erstelltam", handler.Connection))
                 {
