@@ -68,6 +68,8 @@ namespace Tests
             handler.StartTransaction();
             handler.StartTransaction();
             handler.ExecuteScript("insert into operateur(id, nachname) values ('tx-rollback', 'Transaktion')");
+            handler.ExecuteScript("insert into dbversion(id, version) values (2, '4.1'), (3, '4.2')");
+            Assert.Equal("4.2", handler.GetCurrentDBVersion());
             handler.CommitTransaction();
             handler.CloseTransaction();
             Assert.True(handler.IsInTransaction());
@@ -102,6 +104,8 @@ namespace Tests
             Assert.Equal("Erfasser", read.Rollen.Single().Bezeichnung);
             Assert.Equal(0, new ErfasserModel { Id = "unbekannt" }.Read());
 
+            read.Name = "Anna Alt";
+            Assert.Equal(1, read.Update());
             anna.Name = "Anna Neu";
             anna.Passwort = "";
             anna.Rollen.Clear();
@@ -223,6 +227,10 @@ namespace Tests
             read = new ArtikelModel { Id = schaft.Id };
             read.Read();
             Assert.Equal("INT-1003", read.Idents.Single().Ident);
+            var ohneText = new ArtikelModel { Id = NewId(), ArtikelTyp_Code = "A01" };
+            Assert.Equal(1, ohneText.Create());
+            Assert.Equal(1, ohneText.Update());
+            Assert.Equal(1, ohneText.Delete());
             Assert.Equal(1, schaft.Delete());
             Assert.Equal(0, schaft.Delete());
         }
@@ -328,12 +336,14 @@ namespace Tests
 
             fall1.Info = "geändert";
             fall1.Version = 3;
+            fall1.EwKhAw = null;
             Assert.Equal(1, fall1.Update());
             read = new FallModel { Id = fall1.Id };
             Assert.Equal(1, read.Read());
             Assert.Equal("geändert", read.Info);
             Assert.Equal(3, read.Version);
             Assert.Null(read.Valide);
+            Assert.Null(read.EwKhAw);
             Assert.Equal(2, read.Operationen.Count);
 
             var artikel = new OPArtikelModel { Id = fall1.Operationen[0].OPArtikel[1].Id };
@@ -357,6 +367,18 @@ namespace Tests
             Assert.Equal(-1, fall.Create());
             Assert.Contains("23505", fall.LastErrorMessage);
             Assert.Equal(0, new FallModel().ReadForKhIntKennz("KH-ROLLBACK"));
+
+            op.OPArtikel.RemoveAt(1);
+            Assert.Equal(1, fall.Create());
+            op.OPArtikel.Add(NewOpArticle(op.Id, 2, op.OPArtikel[0].Id));
+            Assert.Equal(-1, fall.Update());
+            Assert.Equal(1, new FallModel().ReadForKhIntKennz("KH-ROLLBACK"));
+
+            var offline = new EprdEditDBHandler();
+            offline.Connection.ConnectionString = "server=localhost;port=1;user id=eprdedit;password=eprdedit;database=eprdedit";
+            var artikel = new OPArtikelModel { Id = NewId(), DbHandler = offline };
+            Assert.Equal(-1, artikel.Read());
+            Assert.StartsWith("Fehler beim Verbindungsaufbau!", artikel.LastErrorMessage);
         }
 
         [Fact]
