@@ -229,7 +229,7 @@ namespace elrevio
 		{
 			try
 			{
-				return Decode(sourceBytes);
+				return Validator.Verify(Decode(sourceBytes));
 			}
 			catch (Exception ex)
 			{
