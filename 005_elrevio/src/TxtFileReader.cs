@@ -238,7 +238,7 @@ namespace elrevio
             int fIndex = 0;
             foreach (string fH in fHeader)
             {
-                FRow[fH] = fData[fIndex];
+                FRow[fH] = fIndex < fData.Length ? fData[fIndex] : "";
                 fIndex++;
             }
             return true;
