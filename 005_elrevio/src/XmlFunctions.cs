@@ -1,6 +1,7 @@
 using Org.BouncyCastle.Asn1.Pkcs;
 using System;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Xml;
 using System.Xml.Schema;
@@ -98,7 +99,7 @@ namespace elrevio
 		public static string GenerateErrorXML(string exceptionType, string errMessage, string errDetails)
 		{
 			return string.Format(@"<?xml version=""1.0"" encoding=""utf-8""?><error_result><exceptiontype>{0}</exceptiontype><message>{1}</message><detail>{2}</detail></error_result>"
-				, exceptionType, errMessage, errDetails);
+				, SecurityElement.Escape(exceptionType), SecurityElement.Escape(errMessage), SecurityElement.Escape(errDetails));
 		}
 
 		/// <summary>Generates a standard error result xml from an exception.</summary>
@@ -108,10 +109,10 @@ namespace elrevio
 		{
 			string aErrorXML = @"<?xml version=""1.0"" encoding=""utf-8""?><error_result><exceptiontype>{0}</exceptiontype><message>{1}</message><detail>{2}</detail></error_result>";
 			string exAdd = "";
-			if (aEx.InnerException != null) exAdd = @"[" + aEx.InnerException.ToString() + @"] " + aEx.InnerException.Message;
+			if (aEx.InnerException != null) exAdd = @"[" + aEx.InnerException.GetType().ToString() + @"] " + aEx.InnerException.Message;
 			return string.Format(aErrorXML
-				, aEx.ToString()
-				, aEx.Message, exAdd);
+				, aEx.GetType().ToString()
+				, SecurityElement.Escape(aEx.Message), SecurityElement.Escape(exAdd));
 		}
 
 
