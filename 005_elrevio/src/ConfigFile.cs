@@ -22,7 +22,8 @@ namespace elrevio
 			{
 				FDoc.CreateXmlDeclaration("1.0", "UTF-8", null);
 				FDoc.LoadXml("<config/>");
-				FDoc.Save(FFilePath);
+				if (WithCreate)
+					FDoc.Save(FFilePath);
 			}
 		}
 
@@ -67,6 +68,7 @@ namespace elrevio
 			{
 				foreach (XmlNode KeyNode in SectionNode.ChildNodes)
 				{
+					if (KeyNode.NodeType != XmlNodeType.Element) continue;
 					KeyName = KeyNode.Attributes["name"].Value;
 					KeyValue = KeyNode.Attributes["value"].Value;
 					KeyList.Add(KeyName, KeyValue);
@@ -98,6 +100,9 @@ namespace elrevio
 				foreach (string KeyName in aKeyList.Keys)
 				{
 					KeyValue = (string)aKeyList[KeyName];
+					KeyNode = GetSectionKeyNode(SectionNode, KeyName);
+					if (KeyNode != null)
+						SectionNode.RemoveChild(KeyNode);
 					KeyNode = FDoc.CreateNode(XmlNodeType.Element, "key", null);
 					SetKeyAttributes(KeyNode, KeyName, KeyValue);
 					SectionNode.AppendChild(KeyNode);
