@@ -39,7 +39,7 @@ namespace Tests
             Assert.False(CmsValidator.Verify(content, false));
 
             var codec = new CmsCodec(validator.homeCertificate, new System.Security.Cryptography.X509Certificates.X509Certificate2(validator.homeCertificate.RawData));
-            Assert.Equal(signed, codec.Disclose(codec.Enclose(content)));
+            Assert.Equal(content, codec.Disclose(codec.Enclose(content)));
             Assert.StartsWith("-----BEGIN CMS-----", CmsCodec.Bin2Pem(signed, true));
         }
 
@@ -52,6 +52,7 @@ namespace Tests
             config.SetSectionKey("db", "server", "localhost");
             config.SetSectionKey("db", "server", "127.0.0.1");
             config.SetSectionKeys("db", new System.Collections.Hashtable { { "port", "5432" } }, true);
+            config.SetSectionKeys("db", new System.Collections.Hashtable { { "port", "5433" } }, true);
 
             var reread = new ConfigFile(path, false);
             Assert.True(reread.SectionExists("db"));
@@ -79,7 +80,7 @@ namespace Tests
         [Fact]
         public void TxtFileReaderReadsQuotedFieldsAndReportsWrongColumnCount()
         {
-            string path = TempFile("Name; Ort\n\"Meier; Hans\";\"Bad \"\"Nauheim\"\"\"\nMüller;Ulm;zuviel\n");
+            string path = TempFile("Name; Ort\n\"Meier; Hans\";\"Bad \"\"Nauheim\"\"\"\nMüller;Ulm;zuviel\nSchulz\n");
             var errors = new List<string>();
             using (var reader = new TxtFileReader(path, ';', true, Encoding.UTF8))
             {
@@ -89,9 +90,11 @@ namespace Tests
                 Assert.Equal("Bad \"Nauheim\"", reader.GetColumnValue(1));
                 Assert.True(reader.ReadLine());
                 Assert.Equal("Ulm", reader.GetColumnValue("ORT"));
+                Assert.True(reader.ReadLine());
+                Assert.Equal("", reader.GetColumnValue("ORT"));
                 Assert.False(reader.ReadLine());
             }
-            Assert.Equal(new[] { "Die Zeile 3 der Datei " + Path.GetFileName(path) + " enthält 3 Spalten statt 2" }, errors);
+            Assert.Equal(new[] { "Die Zeile 3 der Datei " + Path.GetFileName(path) + " enthält 3 Spalten statt 2", "Die Zeile 4 der Datei " + Path.GetFileName(path) + " enthält 1 Spalten statt 2" }, errors);
 
             using (var reader = new TxtFileReader(TempFile("a,b\n"), ',', false))
             {
@@ -132,9 +135,11 @@ namespace Tests
             Assert.Equal("<fall><op nr=\"1\">Knie</op></fall>", doc.OuterXml);
 
             var error = new XmlDocument();
-            error.LoadXml(XmlFunctions.GenerateErrorXML(new Exception("Fehler", new Exception("Ursache"))));
-            Assert.Equal("Fehler", error.SelectSingleNode("error_result/message").InnerText);
+            error.LoadXml(XmlFunctions.GenerateErrorXML(new Exception("Fehler <a> & <b>", new Exception("Ursache"))));
+            Assert.Equal("Fehler <a> & <b>", error.SelectSingleNode("error_result/message").InnerText);
             Assert.Contains("Ursache", error.SelectSingleNode("error_result/detail").InnerText);
+            error.LoadXml(XmlFunctions.GenerateErrorXML("Typ", "x < y", "a & b"));
+            Assert.Equal("a & b", error.SelectSingleNode("error_result/detail").InnerText);
 
             var xsl = new XmlDocument();
             xsl.LoadXml("<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:output method=\"text\"/>"
