@@ -33,8 +33,9 @@ namespace EprdEditInstaller.Models
 
       try
       {
-        // The database name is spliced into CREATE DATABASE and COMMENT ON DATABASE as raw text,
-        // because PostgreSQL accepts no bind parameters for identifiers. The pattern allows only a
+        // The database name is spliced into CREATE DATABASE and COMMENT ON DATABASE as a quoted
+        // identifier, because PostgreSQL accepts no bind parameters for identifiers. The quotes keep
+        // its case, so that later connections by the same name find it. The pattern allows only a
         // letter or underscore followed by letters, digits and underscores, so the name cannot
         // close the statement or add another. A null name becomes "" and fails the match. Any
         // later change to this pattern widens what reaches the SQL text.
@@ -48,7 +49,7 @@ namespace EprdEditInstaller.Models
         using (NpgsqlConnection mcon = handler.Open())
         {
           //create database
-          string script = "CREATE DATABASE :db " +
+          string script = "CREATE DATABASE \":db\" " +
                           "WITH OWNER = postgres " +
                           "ENCODING = 'UTF8' " +
                           "TABLESPACE = pg_default " +
@@ -63,7 +64,7 @@ namespace EprdEditInstaller.Models
             ncmd.ExecuteNonQuery();
           }
           //create database comment
-          string descr = "COMMENT ON DATABASE :db IS 'EPRD-Edit Datenbank V2'";
+          string descr = "COMMENT ON DATABASE \":db\" IS 'EPRD-Edit Datenbank V2'";
           descr = descr.Replace(":db", dbName);
           using (NpgsqlCommand ncmd = new NpgsqlCommand(descr, mcon))
           {
