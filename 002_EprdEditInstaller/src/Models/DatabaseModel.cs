@@ -316,7 +316,8 @@ namespace EprdEditInstaller.Models
     }
 
     /// <summary>
-    /// Copies all client rows from the old mandant table unchanged. The source rows are read
+    /// Copies all client rows from the old mandant table unchanged, NULL texts included. A NULL
+    /// bsnr becomes 0, because the model holds it as an int. The source rows are read
     /// completely first and written afterwards over a second connection, so two connections are
     /// never open at the same time.
     /// </summary>
@@ -337,13 +338,13 @@ namespace EprdEditInstaller.Models
             {
               MandantModel m = new MandantModel()
               {
-                Id = (string)rdr["id"],
-                MandantenNr = (string)rdr["mandantennr"],
-                MandantenName = (string)rdr["mandantenname"],
-                LizenzKey = (string)rdr["lizenzkey"],
-                IkNrKh = (string)rdr["iknrkh"],
-                BsNr = (int)rdr["bsnr"],
-                Standort = (string)rdr["standort"]
+                Id = rdr.GetStringValue("id"),
+                MandantenNr = rdr.GetStringValue("mandantennr"),
+                MandantenName = rdr.GetStringValue("mandantenname"),
+                LizenzKey = rdr.GetStringValue("lizenzkey"),
+                IkNrKh = rdr.GetStringValue("iknrkh"),
+                BsNr = rdr.GetNullableIntValue("bsnr") ?? 0,
+                Standort = rdr.GetStringValue("standort")
               };
               list.Add(m);
             }
@@ -360,12 +361,12 @@ namespace EprdEditInstaller.Models
               // each row, so no value is carried over from the previous client.
               ncmd.Parameters.Clear();
               ncmd.Parameters.AddWithValue("id", m.Id);
-              ncmd.Parameters.AddWithValue("mandantennr", m.MandantenNr);
-              ncmd.Parameters.AddWithValue("mandantenname", m.MandantenName);
-              ncmd.Parameters.AddWithValue("lizenzkey", m.LizenzKey);
-              ncmd.Parameters.AddWithValue("iknrkh", m.IkNrKh);
+              ncmd.Parameters.AddWithNullableValue("mandantennr", m.MandantenNr);
+              ncmd.Parameters.AddWithNullableValue("mandantenname", m.MandantenName);
+              ncmd.Parameters.AddWithNullableValue("lizenzkey", m.LizenzKey);
+              ncmd.Parameters.AddWithNullableValue("iknrkh", m.IkNrKh);
               ncmd.Parameters.AddWithValue("bsnr", m.BsNr);
-              ncmd.Parameters.AddWithValue("standort", m.Standort);
+              ncmd.Parameters.AddWithNullableValue("standort", m.Standort);
               ncmd.ExecuteNonQuery();
             }
           }
