@@ -101,19 +101,19 @@ namespace ZenreBex.Handler
         {
             try
             {
-                var settings = new AppSettingsReader();
+                var settings = ConfigurationManager.AppSettings;
 
-                var useProxy = (string)settings.GetValue("Proxy.Enabled", typeof(string));
+                var useProxy = settings["Proxy.Enabled"];
                 ConfigSettings["Proxy.Enabled"] = useProxy;
-                var useDefaultProxy = (string)settings.GetValue("Proxy.UseDefaultProxy", typeof(string));
+                var useDefaultProxy = settings["Proxy.UseDefaultProxy"];
                 ConfigSettings["Proxy.UseDefaultProxy"] = useDefaultProxy;
-                var proxyHost = (string)settings.GetValue("Proxy.Host", typeof(string));
+                var proxyHost = settings["Proxy.Host"];
                 ConfigSettings["Proxy.Host"] = proxyHost;
-                var proxyPort = (string)settings.GetValue("Proxy.Port", typeof(string));
+                var proxyPort = settings["Proxy.Port"];
                 ConfigSettings["Proxy.Port"] = proxyPort;
-                var proxyUser = (string)settings.GetValue("Proxy.UserName", typeof(string));
+                var proxyUser = settings["Proxy.UserName"];
                 ConfigSettings["Proxy.UserName"] = proxyUser;
-                var proxyPwd = (string)settings.GetValue("Proxy.Password", typeof(string));
+                var proxyPwd = settings["Proxy.Password"];
                 ConfigSettings["Proxy.Password"] = proxyPwd;
             }
             catch (Exception ex)
