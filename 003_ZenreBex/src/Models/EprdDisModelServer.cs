@@ -251,7 +251,13 @@ namespace ZenreBex.Models
                     Id = this.Id
                 };
 
-                madm.Read();
+                if (madm.Read() < 0)
+                {
+                    this.LastErrorMessage = madm.LastErrorMessage;
+                    this.LastErrorMessageDetails = madm.LastErrorMessageDetails;
+
+                    return -1;
+                }
                 // Status 5 is the value this code writes once a disclosure has been sent.
                 madm.Status = 5;
                 // Stores the request number the registry returned, which SendToReg assigned to

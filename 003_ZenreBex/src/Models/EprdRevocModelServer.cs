@@ -252,7 +252,13 @@ namespace ZenreBex.Models
                     Id = this.Id
                 };
 
-                mWiderruf.Read();
+                if (mWiderruf.Read() < 0)
+                {
+                    this.LastErrorMessage = mWiderruf.LastErrorMessage;
+                    this.LastErrorMessageDetails = mWiderruf.LastErrorMessageDetails;
+
+                    return -1;
+                }
                 mWiderruf.Status = 5;
                 mWiderruf.FreigegebenAm = DateTime.Now;
                 mWiderruf.GesendetAm = DateTime.Now;
