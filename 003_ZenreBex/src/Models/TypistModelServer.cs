@@ -56,6 +56,11 @@ namespace ZenreBex.Models
                     Benutzer = User,
                 };
                 var returnCode = user.Read();
+                if (returnCode < 0)
+                {
+                    LastErrorMessage = user.LastErrorMessage;
+                    LastErrorMessageDetails = user.LastErrorMessageDetails;
+                }
 
                 if (returnCode == 1)
                 {
