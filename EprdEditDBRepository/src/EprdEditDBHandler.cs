@@ -242,7 +242,7 @@ namespace EprdEditDBRepository
                             Name = reader.GetStringValue("name"),
                             Benutzer = reader.GetStringValue("benutzer"),
                             Passwort = reader.GetStringValue("passwort"),
-                            Gesperrt = (int) reader.GetIntValue("gesperrt")
+                            Gesperrt = reader.GetIntValue("gesperrt")
                         };
 
                     }
@@ -315,7 +315,7 @@ namespace EprdEditDBRepository
                             Name = reader.GetStringValue("name"),
                             Benutzer = reader.GetStringValue("benutzer"),
                             Passwort = reader.GetStringValue("passwort"),
-                            Gesperrt = (int) reader.GetIntValue("gesperrt")
+                            Gesperrt = reader.GetIntValue("gesperrt")
                         };
                         erfasserList.Add(erfasser);
                     }
@@ -613,7 +613,7 @@ namespace EprdEditDBRepository
                             var zeile = new FallSucheZeilenModel
                             {
                                 Id = reader.GetStringValue("id"),
-                                Status = (int)reader.GetIntValue("status"),
+                                Status = reader.GetIntValue("status"),
                                 ErstelltAm = reader.GetDateTimeValue("erstelltam"),
                                 AufnDatum = reader.GetDateTimeValue("aufndatum"),
                                 KhIntKennz = reader.GetStringValue("khintkennz"),
@@ -622,13 +622,13 @@ namespace EprdEditDBRepository
                                 VNrPat = reader.GetStringValue("vnrpat"),
                                 GebDatumPat = reader.GetDateTimeValue("gebdatumpat"),
                                 Geschlecht_Code = reader.GetStringValue("geschlecht_code"),
-                                EWReg = (int)reader.GetIntValue("ewreg"),
-                                EWFrueh = (int)reader.GetIntValue("ewfrueh"),
-                                EWSpei = (int)reader.GetIntValue("ewspei"),
-                                EWKhAw = (int)reader.GetIntValue("ewkhaw"),
+                                EWReg = reader.GetIntValue("ewreg"),
+                                EWFrueh = reader.GetIntValue("ewfrueh"),
+                                EWSpei = reader.GetIntValue("ewspei"),
+                                EWKhAw = reader.GetIntValue("ewkhaw"),
                                 Erfasser = reader.GetStringValue("erfasser"),
                                 OPDatum = reader.GetNullableDateTimeValue("opdatum"),
-                                Uebertragen = (int)reader.GetIntValue("uebertragen")
+                                Uebertragen = reader.GetIntValue("uebertragen")
                             };
                             // Alter berechnen:
                             var d1 = zeile.AufnDatum;
@@ -921,7 +921,7 @@ namespace EprdEditDBRepository
                             LizenzKey = reader.GetStringValue("lizenzkey"),
                             IkNrKh = reader.GetStringValue("iknrkh"),
                             Standort = reader.GetStringValue("standort"),
-                            BsNr = (int) reader.GetIntValue("bsnr")
+                            BsNr = reader.GetIntValue("bsnr")
                         };
                         return mandant;
                     }
@@ -1338,7 +1338,7 @@ namespace EprdEditDBRepository
                                 Id = reader.GetStringValue("id"),
                                 Name = reader.GetStringValue("name"),
                                 Benutzer = reader.GetStringValue("benutzer"),
-                                Gesperrt = (int)reader.GetIntValue("gesperrt")
+                                Gesperrt = reader.GetIntValue("gesperrt")
                             };
 
                             result.Zeilen.Add(zeile);
@@ -1602,16 +1602,16 @@ namespace EprdEditDBRepository
                             var zeile = new WiderrufSucheZeilenModel
                             {
                                 Id = reader.GetStringValue("id"),
-                                Status = (int)reader.GetIntValue("status"),
+                                Status = reader.GetIntValue("status"),
                                 ErstelltAm = reader.GetDateTimeValue("erstelltam"),
                                 KKPat = reader.GetStringValue("kkpat"),
                                 VNrPat = reader.GetStringValue("vnrpat"),
                                 GebDatumPat = reader.GetDateTimeValue("gebdatumpat"),
                                 Geschlecht_Code = reader.GetStringValue("geschlecht_code"),
-                                EWReg = (int)reader.GetIntValue("ewreg"),
-                                EWFrueh = (int)reader.GetIntValue("ewfrueh"),
-                                EWSpei = (int)reader.GetIntValue("ewspei"),
-                                EWKhAw = (int)reader.GetIntValue("ewkhaw"),
+                                EWReg = reader.GetIntValue("ewreg"),
+                                EWFrueh = reader.GetIntValue("ewfrueh"),
+                                EWSpei = reader.GetIntValue("ewspei"),
+                                EWKhAw = reader.GetIntValue("ewkhaw"),
                                 Erfasser = reader.GetStringValue("benutzer")
                             };
 
@@ -1753,7 +1753,7 @@ namespace EprdEditDBRepository
                             var zeile = new SelbstauskunftSucheZeilenModel
                             {
                                 Id = reader.GetIntValue("id"),
-                                Status = (int)reader.GetIntValue("status"),
+                                Status = reader.GetIntValue("status"),
                                 ErstelltAm = reader.GetDateTimeValue("erstelltam"),
                                 NamePat = reader.GetStringValue("namepat"),
                                 VNrPat = reader.GetStringValue("vnrpat"),

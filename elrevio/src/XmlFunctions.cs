@@ -139,13 +139,13 @@ namespace elrevio
         {
             XslCompiledTransform xslt = new XslCompiledTransform();
             XsltSettings xsltSet = new XsltSettings(true, true);
-            xslt.Load((IXPathNavigable)aXslDoc, xsltSet, new XmlUrlResolver());
+            xslt.Load(aXslDoc, xsltSet, new XmlUrlResolver());
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             System.IO.StreamWriter sw = new System.IO.StreamWriter(ms);
 			string transString = "";
 			try
 			{
-	            xslt.Transform((IXPathNavigable)aXmlDoc, null, sw);
+	            xslt.Transform(aXmlDoc, null, sw);
 	            ms.Position = 0;
 	            transString = new System.IO.StreamReader(ms).ReadToEnd();
 			} finally {
