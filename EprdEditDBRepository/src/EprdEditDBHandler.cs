@@ -38,12 +38,10 @@ namespace EprdEditDBRepository
             var dbDb = (string) dalneriaDBReader.GetValue("database", typeof(string));
             var dbPort = (string) dalneriaDBReader.GetValue("port", typeof(string));
             var dbPasswd = (string) dalneriaDBReader.GetValue("password", typeof(string));
-            var dbPasswdBytes = CipherFunctions.DecryptRSA(StrFunctions.HexStringToByteArray(dbPasswd),
-                CipherFunctions.csRSAPPKey);
-            dbPasswd = System.Text.Encoding.Default.GetString(dbPasswdBytes);
-            var connectionString = "server=" + dbServer + ";user id=" + dbUserId + ";password=" + dbPasswd + ";database=" +
+            dbPasswd = System.Text.Encoding.Default.GetString(CipherFunctions.DecryptRSA(StrFunctions.HexStringToByteArray(dbPasswd),
+                CipherFunctions.csRSAPPKey));
+            _connection.ConnectionString = "server=" + dbServer + ";user id=" + dbUserId + ";password=" + dbPasswd + ";database=" +
                                    dbDb + ";port=" + dbPort + ";CommandTimeout=20";
-            _connection.ConnectionString = connectionString;
         }
 
         private static string EscapeSqlLiteral(string value)
@@ -765,10 +763,9 @@ namespace EprdEditDBRepository
             // OP-Artikel lesen:
             foreach (var op in fall.Operationen)
             {
-                var opId = op.Id;
                 const string sql3 = "select * from eprd_op_artikel where fk_eprd_operation = @fk_eprd_operation order by lfdnr";
                 var command3 = new NpgsqlCommand(sql3, _connection);
-                command3.Parameters.AddWithValue("fk_eprd_operation", opId);
+                command3.Parameters.AddWithValue("fk_eprd_operation", op.Id);
 
                 try
                 {
@@ -1203,8 +1200,7 @@ namespace EprdEditDBRepository
                     command.Parameters.Clear();
                     command.Parameters.AddWithValue("@hersteller_code", herstellerCode);
                     command.Parameters.AddWithValue("@ident", ident);
-                    var i = (int)(command.ExecuteScalar() ?? 0);
-                    if (i > 0) return true;
+                    if ((int)(command.ExecuteScalar() ?? 0) > 0) return true;
 
                 }
             }

@@ -193,9 +193,7 @@ namespace elrevio
 		{
 			XmlNode Result = null;
 
-			string XML = string.Format("section[@name='{0}']", SectionName);
-
-			XmlNodeList Nodes = FDoc.DocumentElement.SelectNodes(XML);
+			XmlNodeList Nodes = FDoc.DocumentElement.SelectNodes(string.Format("section[@name='{0}']", SectionName));
 
 			if (Nodes.Count > 0)
 				Result = Nodes[0];

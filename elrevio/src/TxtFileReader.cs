@@ -179,16 +179,14 @@ namespace elrevio
                         // Header names are stored in upper case, so GetColumnValue needs
                         // upper-case names, and two headers that differ only in case make Add
                         // throw.
-                        string fR = fRowData.ToUpper();
-                        FRow.Add(fR, "");
+                        FRow.Add(fRowData.ToUpper(), "");
                     }
                     // Without a header line, fHeader stays null.
                     fHeader = FRow.Keys.ToList();
                 }
                 else
                 {
-                    string fErr = string.Format("Die Datei {0} enthält keinen Header.", Path.GetFileName(FFileName));
-                    HandleError(fErr);
+                    HandleError(string.Format("Die Datei {0} enthält keinen Header.", Path.GetFileName(FFileName)));
                 }
             }
 
@@ -231,8 +229,7 @@ namespace elrevio
             // continues.
             if (FWithHeader && Header.Count != fData.Length)
             {
-                string fErr = string.Format("Die Zeile {0} der Datei {1} enthält {2} Spalten statt {3}", FRowCount, Path.GetFileName(FFileName), fData.Length, FRow.Count);
-                HandleError(fErr);                
+                HandleError(string.Format("Die Zeile {0} der Datei {1} enthält {2} Spalten statt {3}", FRowCount, Path.GetFileName(FFileName), fData.Length, FRow.Count));
             }
 
             int fIndex = 0;
@@ -265,8 +262,7 @@ namespace elrevio
         {
             // ColumnIndex is zero-based; an index at or past the column count makes ElementAt
             // throw.
-            string fC = FRow.Keys.ElementAt(ColumnIndex);
-            return FRow[fC];
+            return FRow[FRow.Keys.ElementAt(ColumnIndex)];
         }
         /// <summary>
         /// Diese Methode schließt die Textdatei.

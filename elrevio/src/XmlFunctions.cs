@@ -138,8 +138,7 @@ namespace elrevio
         public static string TransformXmlWithXsl(XmlDocument aXmlDoc, XmlDocument aXslDoc)
         {
             XslCompiledTransform xslt = new XslCompiledTransform();
-            XsltSettings xsltSet = new XsltSettings(true, true);
-            xslt.Load(aXslDoc, xsltSet, new XmlUrlResolver());
+            xslt.Load(aXslDoc, new XsltSettings(true, true), new XmlUrlResolver());
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             System.IO.StreamWriter sw = new System.IO.StreamWriter(ms);
 			string transString = "";
@@ -281,8 +280,7 @@ namespace elrevio
                 if (node == null)
                     throw new Exception("No encrypted Xml found.");
 
-                byte[] bek = CipherFunctions.DecryptRSA(Convert.FromBase64String(node.Attributes["encryption_code"].Value), rsaPrivateKeyXml);
-                string aesKey = System.Text.Encoding.UTF8.GetString(bek);
+                string aesKey = System.Text.Encoding.UTF8.GetString(CipherFunctions.DecryptRSA(Convert.FromBase64String(node.Attributes["encryption_code"].Value), rsaPrivateKeyXml));
 
                 string s1 = node.InnerText;
                 string s2 = "";

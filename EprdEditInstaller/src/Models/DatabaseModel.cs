@@ -1139,12 +1139,11 @@ namespace EprdEditInstaller.Models
     {
       try
       {
-        int id = 1;
         using (NpgsqlConnection mcon = handlerNew.Open())
         {
           using (NpgsqlCommand ncmd = new NpgsqlCommand("insert into dbversion(id, version) values (@id, @version)", mcon))
           {
-            ncmd.Parameters.AddWithValue("id", id);
+            ncmd.Parameters.AddWithValue("id", 1);
             ncmd.Parameters.AddWithValue("version", dbVersion);
             ncmd.ExecuteNonQuery();
           }

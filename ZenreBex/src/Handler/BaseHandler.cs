@@ -103,18 +103,12 @@ namespace ZenreBex.Handler
             {
                 var settings = ConfigurationManager.AppSettings;
 
-                var useProxy = settings["Proxy.Enabled"];
-                ConfigSettings["Proxy.Enabled"] = useProxy;
-                var useDefaultProxy = settings["Proxy.UseDefaultProxy"];
-                ConfigSettings["Proxy.UseDefaultProxy"] = useDefaultProxy;
-                var proxyHost = settings["Proxy.Host"];
-                ConfigSettings["Proxy.Host"] = proxyHost;
-                var proxyPort = settings["Proxy.Port"];
-                ConfigSettings["Proxy.Port"] = proxyPort;
-                var proxyUser = settings["Proxy.UserName"];
-                ConfigSettings["Proxy.UserName"] = proxyUser;
-                var proxyPwd = settings["Proxy.Password"];
-                ConfigSettings["Proxy.Password"] = proxyPwd;
+                ConfigSettings["Proxy.Enabled"] = settings["Proxy.Enabled"];
+                ConfigSettings["Proxy.UseDefaultProxy"] = settings["Proxy.UseDefaultProxy"];
+                ConfigSettings["Proxy.Host"] = settings["Proxy.Host"];
+                ConfigSettings["Proxy.Port"] = settings["Proxy.Port"];
+                ConfigSettings["Proxy.UserName"] = settings["Proxy.UserName"];
+                ConfigSettings["Proxy.Password"] = settings["Proxy.Password"];
             }
             catch (Exception ex)
             {

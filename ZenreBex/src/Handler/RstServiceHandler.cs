@@ -153,9 +153,7 @@ namespace ZenreBex.Handler
                             {
                                 foreach (XmlNode node in resultList)
                                 {
-                                    string _opnr = node.Attributes["opnummer"].Value;
-                                    string _text = node.InnerText;
-                                    resultModel.Warnings.Add(new KeyValuePair<string, string>(_opnr, _text));
+                                    resultModel.Warnings.Add(new KeyValuePair<string, string>(node.Attributes["opnummer"].Value, node.InnerText));
                                 }
                             }
                         }
@@ -353,8 +351,7 @@ namespace ZenreBex.Handler
                         XmlDocument doc2 = new XmlDocument();
                         doc2.LoadXml(value);
 
-                        string auftragsnr = doc2.DocumentElement.SelectSingleNode("antwort").Attributes["auftragsnr"].Value;
-                        return auftragsnr;
+                        return doc2.DocumentElement.SelectSingleNode("antwort").Attributes["auftragsnr"].Value;
                     }
                 }
             }
