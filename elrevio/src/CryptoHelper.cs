@@ -12,17 +12,17 @@ namespace elrevio
 
 		public static string Bin2Pem(string marginHeader, byte[] content, bool fWrapLine)
 		{
-			return $"-----BEGIN {marginHeader.ToUpper()}{PemMargin}{(fWrapLine ? "\n" : "")}" +
+			return $"{PemMargin}{PemMarginBegin}{marginHeader.ToUpper()}{PemMargin}{(fWrapLine ? "\n" : "")}" +
 				Convert.ToBase64String(content, fWrapLine ? Base64FormattingOptions.InsertLineBreaks : Base64FormattingOptions.None) + 
-				$"{(fWrapLine ? "\n" : "")}-----END {marginHeader.ToUpper()}{PemMargin}{(fWrapLine ? "\n" : "")}";
+				$"{(fWrapLine ? "\n" : "")}{PemMargin}{PemMarginEnd}{marginHeader.ToUpper()}{PemMargin}{(fWrapLine ? "\n" : "")}";
 		}
 
 		public static byte[] Pem2Bin(string marginHeader, string content)
 		{
-			if (content.IndexOf($"-----BEGIN {marginHeader.ToUpper()}{PemMargin}") == 0)
+			if (content.IndexOf($"{PemMargin}{PemMarginBegin}{marginHeader.ToUpper()}{PemMargin}") == 0)
 			{
-				string fromOfStart = content.Substring($"-----BEGIN {marginHeader.ToUpper()}{PemMargin}".Length);
-				int indexOfStop = fromOfStart.IndexOf($"-----END {marginHeader.ToUpper()}{PemMargin}");
+				string fromOfStart = content.Substring($"{PemMargin}{PemMarginBegin}{marginHeader.ToUpper()}{PemMargin}".Length);
+				int indexOfStop = fromOfStart.IndexOf($"{PemMargin}{PemMarginEnd}{marginHeader.ToUpper()}{PemMargin}");
 				return Convert.FromBase64String(fromOfStart.Substring(0, indexOfStop));
 			}
 			else return new byte[] { };

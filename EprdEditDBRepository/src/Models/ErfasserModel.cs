@@ -271,7 +271,7 @@ namespace EprdEditDBRepository.Models
                                                    "select count(*)::integer from eprd_selbstauskunft where fk_erfasser = @fk_erfasser",
                                                    "select count(*)::integer from eprd_widerruf where fk_erfasser = @fk_erfasser"};
 
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < sCommands.Length; i++)
                 {
                     using (NpgsqlCommand cmd = new NpgsqlCommand(sCommands[i], oHandler.Connection))
                     {
