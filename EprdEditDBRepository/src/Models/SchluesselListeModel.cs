@@ -48,7 +48,7 @@ namespace EprdEditDBRepository.Models
                     using (NpgsqlDataReader reader = cmd.ExecuteReader())
                     {
                         string schluesselName = "";
-                        SchluesselModel sldr = null;
+                        SchluesselModel schluesselModel = null;
                         while (reader.Read())
                         {
                             string schluessel = reader.GetStringValue("name");
@@ -57,15 +57,15 @@ namespace EprdEditDBRepository.Models
                             // two values and one value.
                             if (schluessel != schluesselName)
                             {
-                                sldr = new SchluesselModel { Id = reader.GetIntValue("id"), Name = schluessel };
-                                Add(sldr);
+                                schluesselModel = new SchluesselModel { Id = reader.GetIntValue("id"), Name = schluessel };
+                                Add(schluesselModel);
                                 schluesselName = schluessel;
                             }
 
-                            sldr?.SchluesselWerte.Add(new SchluesselWertModel
+                            schluesselModel?.SchluesselWerte.Add(new SchluesselWertModel
                             {
                                 Id = reader.GetIntValue("sw_id"),
-                                FkSchluessel = sldr.Id,
+                                FkSchluessel = schluesselModel.Id,
                                 Code = reader.GetStringValue("code"),
                                 Bezeichnung = reader.GetStringValue("bezeichnung")
                             });

@@ -48,7 +48,7 @@ namespace ZenreBex.Models
         {
             try
             {
-                SelbstauskunftModel madm = new SelbstauskunftModel
+                SelbstauskunftModel mSelbstauskunft = new SelbstauskunftModel
                 {
                     Id = this.Id,
                     FkErfasser = this.FkTypist,
@@ -65,17 +65,17 @@ namespace ZenreBex.Models
 
                 // A negative return from the repository means the insert failed. Its messages are
                 // passed on as they are, so the caller sees the database-level reason.
-                if (madm.Create() < 0)
+                if (mSelbstauskunft.Create() < 0)
                 {
-                    this.LastErrorMessage = madm.LastErrorMessage;
-                    this.LastErrorMessageDetails = madm.LastErrorMessageDetails;
+                    this.LastErrorMessage = mSelbstauskunft.LastErrorMessage;
+                    this.LastErrorMessageDetails = mSelbstauskunft.LastErrorMessageDetails;
 
                     return -1;
                 }
 
                 // Callers rely on Id being filled after Create, for example before SendToReg,
                 // which reads the row back by Id.
-                this.Id = madm.Id;
+                this.Id = mSelbstauskunft.Id;
 
                 return 0;
             }
@@ -95,32 +95,32 @@ namespace ZenreBex.Models
         {
             try
             {
-                SelbstauskunftModel madm = new SelbstauskunftModel
+                SelbstauskunftModel mSelbstauskunft = new SelbstauskunftModel
                 {
                     Id = this.Id
                 };
 
-                if (madm.Read() < 0)
+                if (mSelbstauskunft.Read() < 0)
                 {
-                    this.LastErrorMessage = madm.LastErrorMessage;
-                    this.LastErrorMessageDetails = madm.LastErrorMessageDetails;
+                    this.LastErrorMessage = mSelbstauskunft.LastErrorMessage;
+                    this.LastErrorMessageDetails = mSelbstauskunft.LastErrorMessageDetails;
 
                     return -1;
                 }
 
                 // Create does not pass ChangeTS on to the repository.
-                this.FkTypist = madm.FkErfasser;
-                this.State = madm.Status;
-                this.CreationTS = madm.ErstelltAm;
-                this.ChangeTS = madm.GeaendertAm;
-                this.ReleaseTS = madm.FreigegebenAm;
-                this.TransferTS = madm.GesendetAm;
+                this.FkTypist = mSelbstauskunft.FkErfasser;
+                this.State = mSelbstauskunft.Status;
+                this.CreationTS = mSelbstauskunft.ErstelltAm;
+                this.ChangeTS = mSelbstauskunft.GeaendertAm;
+                this.ReleaseTS = mSelbstauskunft.FreigegebenAm;
+                this.TransferTS = mSelbstauskunft.GesendetAm;
 
-                this.NamePat = madm.NamePat;
-                this.InsuranceNr = madm.VNrPat;
-                this.Birthday = madm.GebDatumPat;
-                this.SexCode = madm.Geschlecht_Code;
-                this.RequestNr = madm.AuftragsNummer;
+                this.NamePat = mSelbstauskunft.NamePat;
+                this.InsuranceNr = mSelbstauskunft.VNrPat;
+                this.Birthday = mSelbstauskunft.GebDatumPat;
+                this.SexCode = mSelbstauskunft.Geschlecht_Code;
+                this.RequestNr = mSelbstauskunft.AuftragsNummer;
 
                 return 0;
             }
@@ -140,7 +140,7 @@ namespace ZenreBex.Models
         {
             try
             {
-                SelbstauskunftModel madm = new SelbstauskunftModel
+                SelbstauskunftModel mSelbstauskunft = new SelbstauskunftModel
                 {
                     Id = this.Id,
                     FkErfasser = this.FkTypist,
@@ -155,10 +155,10 @@ namespace ZenreBex.Models
                     Geschlecht_Code = this.SexCode,
                     AuftragsNummer = this.RequestNr
                 };
-                if (madm.Update() < 0)
+                if (mSelbstauskunft.Update() < 0)
                 {
-                    this.LastErrorMessage = madm.LastErrorMessage;
-                    this.LastErrorMessageDetails = madm.LastErrorMessageDetails;
+                    this.LastErrorMessage = mSelbstauskunft.LastErrorMessage;
+                    this.LastErrorMessageDetails = mSelbstauskunft.LastErrorMessageDetails;
 
                     return -1;
                 }
@@ -180,15 +180,15 @@ namespace ZenreBex.Models
         {
             try
             {
-                SelbstauskunftModel madm = new SelbstauskunftModel
+                SelbstauskunftModel mSelbstauskunft = new SelbstauskunftModel
                 {
                     Id = this.Id
                 };
 
-                if (madm.Delete() < 0)
+                if (mSelbstauskunft.Delete() < 0)
                 {
-                    this.LastErrorMessage = madm.LastErrorMessage;
-                    this.LastErrorMessageDetails = madm.LastErrorMessageDetails;
+                    this.LastErrorMessage = mSelbstauskunft.LastErrorMessage;
+                    this.LastErrorMessageDetails = mSelbstauskunft.LastErrorMessageDetails;
 
                     return -1;
                 }
@@ -222,12 +222,12 @@ namespace ZenreBex.Models
 
                 // The element is named "anfrage". SendToReg finds it again by exactly this name to
                 // fill in the transfer number.
-                XmlElement xelRevocation = XmlFunctions.AddChildElement(xelFirstChild, "anfrage");
-                XmlFunctions.AddAttribute(xelRevocation, "geschlecht", this.SexCode);
-                XmlFunctions.AddAttribute(xelRevocation, "ewpat", "1");
+                XmlElement xelDisclosure = XmlFunctions.AddChildElement(xelFirstChild, "anfrage");
+                XmlFunctions.AddAttribute(xelDisclosure, "geschlecht", this.SexCode);
+                XmlFunctions.AddAttribute(xelDisclosure, "ewpat", "1");
                 // The transfer number is created here as an empty placeholder. SendToReg fills it
                 // in after the number has been fetched.
-                XmlFunctions.AddAttribute(xelRevocation, "transfernr", "");
+                XmlFunctions.AddAttribute(xelDisclosure, "transfernr", "");
 
                 return xdocDisclosureData;
             }
@@ -246,32 +246,32 @@ namespace ZenreBex.Models
         {
             try
             {
-                SelbstauskunftModel madm = new SelbstauskunftModel()
+                SelbstauskunftModel mSelbstauskunft = new SelbstauskunftModel()
                 {
                     Id = this.Id
                 };
 
-                if (madm.Read() < 0)
+                if (mSelbstauskunft.Read() < 0)
                 {
-                    this.LastErrorMessage = madm.LastErrorMessage;
-                    this.LastErrorMessageDetails = madm.LastErrorMessageDetails;
+                    this.LastErrorMessage = mSelbstauskunft.LastErrorMessage;
+                    this.LastErrorMessageDetails = mSelbstauskunft.LastErrorMessageDetails;
 
                     return -1;
                 }
                 // Status 5 is the value this code writes once a disclosure has been sent.
-                madm.Status = 5;
+                mSelbstauskunft.Status = 5;
                 // Stores the request number the registry returned, which SendToReg assigned to
                 // RequestNr just before this call.
-                madm.AuftragsNummer = this.RequestNr;
+                mSelbstauskunft.AuftragsNummer = this.RequestNr;
                 // The release time and the sent time are both set to now, because release and
                 // sending happen in the same step.
-                madm.FreigegebenAm = DateTime.Now;
-                madm.GesendetAm = DateTime.Now;
+                mSelbstauskunft.FreigegebenAm = DateTime.Now;
+                mSelbstauskunft.GesendetAm = DateTime.Now;
 
-                if (madm.Update() < 0)
+                if (mSelbstauskunft.Update() < 0)
                 {
-                    this.LastErrorMessage = madm.LastErrorMessage;
-                    this.LastErrorMessageDetails = madm.LastErrorMessageDetails;
+                    this.LastErrorMessage = mSelbstauskunft.LastErrorMessage;
+                    this.LastErrorMessageDetails = mSelbstauskunft.LastErrorMessageDetails;
 
                     return -1;
                 }
